@@ -334,6 +334,7 @@ namespace TruckyLauncher
                 // server is listening.
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) return (int)resp.StatusCode >= 200 && (int)resp.StatusCode < 500;
             }
+            catch (WebException ex) { using (HttpWebResponse resp = ex.Response as HttpWebResponse) return resp != null && (int)resp.StatusCode >= 200 && (int)resp.StatusCode < 500; }
             catch { return false; }
         }
 
