@@ -46,7 +46,7 @@ namespace TruckyLauncher.Tests
             Assert.False(Call<bool>("IsServiceReady"));
             try
             {
-                Assert.Equal(new[] { "Trucky" }, Answer(delegate { Call<object>("Main"); }));
+                Assert.Equal(new[] { "TruckyNativeWindow: Trucky" }, Answer(delegate { Call<object>("Main"); }));
                 using (WebClient client = new WebClient())
                 {
                     Assert.Contains("<title>Trucky", client.DownloadString("http://127.0.0.1:4180/"));
@@ -221,7 +221,8 @@ namespace TruckyLauncher.Tests
         }
 
         // Runs the action while a WinForms timer answers each dialog with the next answer (No once
-        // they run out) and closes the Trucky window; returns the titles in the order shown.
+        // they run out) and closes the Trucky window; returns the titles in the order shown, the
+        // window's after its class name, since the launcher's error dialog is titled Trucky too.
         private static List<string> Answer(MethodInvoker action, params DialogResult[] answers)
         {
             List<string> titles = new List<string>();
@@ -238,9 +239,16 @@ namespace TruckyLauncher.Tests
                     {
                         if (seen.Contains(form)) continue;
                         seen.Add(form);
-                        titles.Add(form.Text);
-                        if (form.GetType().Name == "TruckyNativeWindow") form.Close();
-                        else form.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.No;
+                        if (form.GetType().Name == "TruckyNativeWindow")
+                        {
+                            titles.Add(form.GetType().Name + ": " + form.Text);
+                            form.Close();
+                        }
+                        else
+                        {
+                            titles.Add(form.Text);
+                            form.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.No;
+                        }
                     }
                 };
                 timer.Start();
