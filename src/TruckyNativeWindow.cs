@@ -9,8 +9,6 @@ namespace TruckyLauncher
     /// </summary>
     internal sealed class TruckyNativeWindow : Form
     {
-        private readonly WebBrowser browser;
-
         public TruckyNativeWindow(string url, string appDir)
         {
             // appDir is the install folder; the window needs no file from it, everything it
@@ -19,7 +17,7 @@ namespace TruckyLauncher
             ClientSize = new Size(1280, 800);
             MinimumSize = new Size(800, 600);
             StartPosition = FormStartPosition.CenterScreen;
-            browser = new WebBrowser();
+            WebBrowser browser = new WebBrowser();
             browser.Dock = DockStyle.Fill;
             browser.ScriptErrorsSuppressed = true;
             Controls.Add(browser);
